@@ -130,8 +130,9 @@ static class Setup {
         if(pkg.Installed) return;
         Directory.CreateDirectory(Cache);
         // The staging folder lives under Cache, so the later Directory.Move stays on one volume;
-        // the finally block deletes it through a \\?\ full path, which also removes deeply nested
-        // unpacked files.
+        // the finally block deletes it through a full path, with the \\?\ prefix where the
+        // separator is \ (Windows), which also removes deeply nested unpacked files.
+        string prefix=Path.DirectorySeparatorChar=='\\'?"\\\\?\\":"";
         string work=Path.Combine(Cache,"stage-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(work);
         try {
             string zip=Path.Combine(work,"download.zip");
@@ -170,9 +171,9 @@ static class Setup {
                 // Rooted paths, colons and any ".." segment are rejected so every entry lands
                 // under the unpacked folder.
                 if(Path.IsPathRooted(entryPath)||entryPath.Contains(":")||entryPath.Split('\\').Contains("..")) throw new InvalidDataException("Invalid archive path.");
-                // The \\?\ prefix lets entries exceed the normal path length limit; Cache is built
-                // from an absolute base directory, so the combined path is absolute.
-                string destination="\\\\?\\"+Path.Combine(expanded,entryPath);
+                // The \\?\ prefix (Windows only) lets entries exceed the normal path length limit;
+                // Cache is built from an absolute base directory, so the combined path is absolute.
+                string destination=prefix+Path.Combine(expanded,entryPath);
                 // An entry with an empty Name is a directory entry.
                 if(item.Name.Length==0) {
                     Directory.CreateDirectory(destination);
@@ -189,7 +190,7 @@ static class Setup {
             if(Directory.Exists(pkg.Location)) Directory.Move(pkg.Location,old);
             try { Directory.Move(expanded,pkg.Location); }
             catch { if(Directory.Exists(old)) Directory.Move(old,pkg.Location); throw; }
-        } finally { if(Directory.Exists(work)) Directory.Delete("\\\\?\\"+Path.GetFullPath(work),true); }
+        } finally { if(Directory.Exists(work)) Directory.Delete(prefix+Path.GetFullPath(work),true); }
     }
     public static void Activate(Release release) {
         // Writing a temporary file in the same folder and then replacing or moving it swaps
