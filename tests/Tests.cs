@@ -90,7 +90,7 @@ public class SetupTests {
     }
 
     [Fact]
-    public void SourceTakesHttpsLoopbackHttpOrAFolder() {
+    public void SourceRefusesHttpOffLoopbackAndTakesLoopbackOrAFolder() {
         Use("http://example.com/release.xml");
         Assert.Throws<InvalidDataException>(delegate{ Setup.Source(); });
         Use("http://localhost:8080/release.xml");
