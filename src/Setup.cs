@@ -275,10 +275,9 @@ static class Setup {
                         if(mode=="--daily" && File.Exists(marker) && DateTime.UtcNow-File.GetLastWriteTimeUtc(marker)<TimeSpan.FromDays(1)) return 0;
                         Release latest=Latest(); File.WriteAllText(marker,DateTime.UtcNow.ToString("o"));
                         if(running==null || latest.Version>running.Version) {
-                            Release installed=running;
                             // Core and app are always offered; an optional part is included only
                             // if the running release already has it installed.
-                            string[] withinDetected=latest.Packages.Keys.Where(delegate(string n){ return n=="app" || n=="core" || (installed!=null && installed.Packages[n].Installed); }).ToArray();
+                            string[] withinDetected=latest.Packages.Keys.Where(delegate(string n){ return n=="app" || n=="core" || (running!=null && running.Packages[n].Installed); }).ToArray();
                             if(Offer(latest,withinDetected,"Afterword "+latest.Version,true)) {
                                 Activate(latest);
                                 MessageBox.Show("Your update will open the next time you launch Afterword.","Afterword");
