@@ -277,8 +277,8 @@ static class Setup {
                         if(running==null || latest.Version>running.Version) {
                             // Core and app are always offered; an optional part is included only
                             // if the running release already has it installed.
-                            string[] withinDetected=latest.Packages.Keys.Where(delegate(string n){ return n=="app" || n=="core" || (running!=null && running.Packages[n].Installed); }).ToArray();
-                            if(Offer(latest,withinDetected,"Afterword "+latest.Version,true)) {
+                            string[] offered=latest.Packages.Keys.Where(delegate(string n){ return n=="app" || n=="core" || (running!=null && running.Packages[n].Installed); }).ToArray();
+                            if(Offer(latest,offered,"Afterword "+latest.Version,true)) {
                                 Activate(latest);
                                 MessageBox.Show("Your update will open the next time you launch Afterword.","Afterword");
                             }
