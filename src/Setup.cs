@@ -262,8 +262,8 @@ static class Setup {
             // The mutex makes launcher instances in the session take turns for up to 20 minutes;
             // when WaitOne throws AbandonedMutexException, the caller still owns the mutex, so
             // work continues.
-            using(var op=new Mutex(false,@"Local\AfterwordPackageInstall")) {
-                try { if(!op.WaitOne(TimeSpan.FromMinutes(20))) throw new IOException("Another Afterword setup is busy."); }
+            using(var mutex=new Mutex(false,@"Local\AfterwordPackageInstall")) {
+                try { if(!mutex.WaitOne(TimeSpan.FromMinutes(20))) throw new IOException("Another Afterword setup is busy."); }
                 catch(AbandonedMutexException) { }
                 try {
                     Directory.CreateDirectory(Cache);
@@ -299,7 +299,7 @@ static class Setup {
                     if(running==null) running=Latest();
                     if(!Offer(running,new string[]{"app","core"},"Set up Afterword transcription",false)) return 2;
                     Activate(running);
-                } finally { op.ReleaseMutex(); }
+                } finally { mutex.ReleaseMutex(); }
             }
             // The update check runs in a separate instance after the mutex is released, so it
             // waits its turn without delaying the launch.
