@@ -142,10 +142,10 @@ static class Setup {
                 downloadUri=new Uri(pkg.DownloadUrl,UriKind.Absolute);
                 if(downloadUri.Scheme!="https") throw new InvalidDataException("Expected an HTTPS package address.");
             }
-            using(var web=Open(downloadUri))
+            using(var download=Open(downloadUri))
             using(var output=File.Create(zip)) {
                 byte[] buffer=new byte[256*1024]; long done=0; int shown=-1; int count;
-                while((count=web.Read(buffer,0,buffer.Length))>0) {
+                while((count=download.Read(buffer,0,buffer.Length))>0) {
                     // The size is checked on every chunk, so a stream larger than declared stops
                     // at once; a shorter one fails after the loop.
                     done+=count; if(done>pkg.Bytes) throw new InvalidDataException("Unexpected file size.");
